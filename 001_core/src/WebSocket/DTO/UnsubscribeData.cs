@@ -1,0 +1,9 @@
+using Newtonsoft.Json;
+
+namespace Core.WebSocket;
+
+public class UnsubscribeData
+{
+    [JsonProperty()]
+    public int Id { get; set; }
+}

@@ -1,0 +1,6 @@
+namespace Core.Controllers.DTOs;
+
+public class ExternalLogoutRequestDto
+{
+    public int UserId { get; set; }
+}

@@ -1,0 +1,11 @@
+using System.Threading.Tasks;
+
+namespace Core.Core
+{
+    public interface IPackageInstaller
+    {
+        Task InstallAsync();
+
+        Task UpdateAsync();
+    }
+}

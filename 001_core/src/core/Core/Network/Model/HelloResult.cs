@@ -1,0 +1,7 @@
+namespace Core.Network.Model
+{
+    public class HelloResult
+    {
+        public HelloResultResult Result { get; set; }
+    }
+}

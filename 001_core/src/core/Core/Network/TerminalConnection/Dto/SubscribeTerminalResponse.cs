@@ -1,0 +1,6 @@
+namespace Core.Network.TerminalConnection.Dto;
+
+public class SubscribeTerminalResponse
+{
+    public SubscribeResultType Result { get; set; }
+}

@@ -1,0 +1,8 @@
+namespace Core.Network
+{
+    public interface ITerminalDataProvider
+    {
+        byte[] PacketKey { get; }
+        byte[] CommonKey { get;}
+    }
+}

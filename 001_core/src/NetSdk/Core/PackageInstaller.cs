@@ -36,6 +36,6 @@ public class PackageInstaller : IPackageInstaller
     /// </summary>
     public async Task UpdateAsync()
     {
-        await _terminalManager.ResetAllAsync();
+        await _terminalManager.ResetAllAsync(CancellationToken.None);
     }
 }

@@ -10,6 +10,8 @@ using NLog.Config;
 using NLog.Layouts;
 using NLog.Targets;
 using NLog.Targets.Wrappers;
+using ILogger = NLog.ILogger;
+using LogLevel = NLog.LogLevel;
 
 namespace Core.Common
 {

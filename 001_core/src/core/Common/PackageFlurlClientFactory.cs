@@ -1,4 +1,5 @@
 using Core.Controllers.DTOs;
+using Flurl;
 using Flurl.Http;
 using Flurl.Http.Configuration;
 using Microsoft.Extensions.Logging;
@@ -7,6 +8,7 @@ using Newtonsoft.Json.Serialization;
 using System;
 using System.Net.Http;
 using System.Text.RegularExpressions;
+using IHttpClientFactory = System.Net.Http.IHttpClientFactory;
 
 namespace Core.Common
 {

@@ -1,5 +1,7 @@
 using System;
 using NLog;
+using ILogger = NLog.ILogger;
+using LogLevel = NLog.LogLevel;
 
 namespace Core.Common
 {

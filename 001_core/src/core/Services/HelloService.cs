@@ -179,7 +179,7 @@ public class HelloService : IHostedService
         {
             case HelloResultResult.Success:
                 await _terminalRegister.AddActiveTerminal(terminalConnection, ctsToken);
-                await _terminalManager.RefreshConfigAsync(terminalConnection.TerminalId, cancellationToken: ctsToken);
+                await _terminalManager.RefreshConfigAsync(terminalConnection.TerminalId, false, ctsToken);
                 return true;
             case HelloResultResult.InvalidConfiguration:
                 _logger.LogWarning("Invalid configuration of terminal {TerminalId}, removing.",
@@ -230,7 +230,7 @@ public class HelloService : IHostedService
                     {
                         activeTerminals[heartBeatResponse.Id].ConnectionStatus.Heartbeat = heartBeatResponse.Result;
                         await activeTerminals[heartBeatResponse.Id].ReportConnectionStatus();
-                        if (heartBeatResponse.Result != HeartBeatResultResult.Success)
+                        if (heartBeatResponse.Result != HeartbeatResult.Success)
                         {
                             await _terminalRegister.ReconnectTerminal(heartBeatResponse.Id, ctsToken);
                         }

@@ -412,7 +412,7 @@ public class WebSocketClient : IWebSocketClient, IDisposable
     
     private async Task<string> getServerUrlAsync(CancellationToken token = default)
     {
-        return await Fire.Wait(ScopeFactory, async (PackageManager packageManager) =>
+        return await Fire.Wait<string>(ScopeFactory, async (PackageManager packageManager) =>
         {
             var packageExists = await packageManager.ExistAsync(token);
             if (!packageExists)

@@ -2,7 +2,6 @@ using Core.Controllers.DTOs;
 using Core.Core;
 using Core.Database.Model;
 using Core.Database;
-using Core.Network.Interfaces;
 using System.Collections.Generic;
 
 namespace Ralvirix.Core

@@ -9,9 +9,14 @@ namespace Core.Helpers;
 
 public static class Fire
 {
-    public static void Forget(IServiceScopeFactory scopeFactory, System.Delegate action)
+    public static void Forget(this IServiceScopeFactory scopeFactory, System.Delegate action)
     {
         Task.Run(() => Wait(scopeFactory, action));
+    }
+
+    public static void Forget<T>(IServiceScopeFactory scopeFactory, Func<T, Task> action)
+    {
+        Forget(scopeFactory, (System.Delegate)action);
     }
     
     private static object[] GetResolvedParameters(IServiceProvider provider, MethodInfo method)

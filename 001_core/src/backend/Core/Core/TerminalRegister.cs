@@ -245,7 +245,7 @@ public class TerminalRegister
             }
 
             await _service.DiscoverTerminalAsync(address);
-            await _discoveryTasks.WaitForCompletionAsync(address, 60);
+            await _discoveryTasks.WaitForCompletionAsync(address, 60, CancellationToken.None);
             return true;
         }
         catch (TimeoutException e)

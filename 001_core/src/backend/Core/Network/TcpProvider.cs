@@ -7,7 +7,6 @@ using System.Threading.Tasks;
 using Core.Controllers.DTOs;
 using Core.Core;
 using Core.Database.Model;
-using Core.Logger;
 using Core.Network.Model;
 using Microsoft.Extensions.Logging;
 using Newtonsoft.Json;

@@ -75,7 +75,7 @@ public class TerminalController : Controller
     {
         try
         {
-            var log = await _terminalManager.DeleteAsync(id);
+            var log = await _terminalManager.DeleteAsync(id, HttpContext.RequestAborted);
             var terminalConnection = await _terminalRegister.GetTerminalAsync(id);
             if (terminalConnection != null)
             {
@@ -207,7 +207,7 @@ public class TerminalController : Controller
         using var client = terminalModel.GetTcpProvider();
         var result = await client.ExternalLogin(externalLoginRequest, HttpContext.RequestAborted);
 
-        if (result.Result != TerminalErrorResult.Ok)
+        if (result.Result != TerminalErrorResult.Success)
             return BadRequest(result);
 
         return Ok();
@@ -230,7 +230,7 @@ public class TerminalController : Controller
         using var client = terminalModel.GetTcpProvider();
         var result = await client.ExternalLogout(externalLogout, HttpContext.RequestAborted);
 
-        if (result.Result != TerminalErrorResult.Ok)
+        if (result.Result != TerminalErrorResult.Success)
             return BadRequest(result);
 
         return Ok();

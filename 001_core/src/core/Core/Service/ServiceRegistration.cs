@@ -1,4 +1,5 @@
 using System;
+using System.Net.Sockets;
 using Newtonsoft.Json;
 namespace Core.Service;
 

@@ -26,7 +26,7 @@ public class ServiceRegistry
         _configuration = configuration;
     }
 
-    public async Task ReportServiceStateAsync(bool available, CancellationToken cancellationToken)
+    public async Task ReportServiceStateAsync(bool available, CancellationToken cancellationToken = default)
     {
         if (!await _packageManager.ExistAsync(cancellationToken))
         {

@@ -7,13 +7,6 @@ namespace Core.Core;
 
 
 
-public interface IJobManager
-{
-    public Task ReleaseJobsAsync(string terminalId, JobReleaseInputDto jobRelease, CancellationToken ct = default); 
-    public Task<List<string>> StartJobAsync(string terminalId, int jobId, JobStartDto jobStart);
-    public Task<bool> FinishJobAsync(string terminalId, int jobId, bool success);
-
-}
 
 
 public abstract class JobManager : IJobManager

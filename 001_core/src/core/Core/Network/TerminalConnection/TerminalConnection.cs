@@ -12,9 +12,12 @@ using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using Newtonsoft.Json.Serialization;
 using NLog;
+using ILogger = NLog.ILogger;
 using SubscribeTerminalRequest = Core.Network.TerminalConnection.Dto.SubscribeTerminalRequest;
 
 namespace Core.Network.TerminalConnection;
+
+using WebSocket = System.Net.WebSockets.WebSocket;
 
 public class TerminalConnection
 {

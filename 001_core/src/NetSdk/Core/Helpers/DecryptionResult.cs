@@ -1,0 +1,8 @@
+using Newtonsoft.Json.Linq;
+
+namespace Core.Helpers;
+
+public class DecryptionResult
+{
+    public JObject Data { get; set; }
+}

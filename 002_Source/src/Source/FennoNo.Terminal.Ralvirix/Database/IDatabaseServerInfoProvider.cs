@@ -1,0 +1,9 @@
+namespace Ralvirix.Core.Database
+{
+    public interface IDatabaseServerInfoProvider
+    {
+        string DatabaseServerPath { get; }
+
+        DatabaseSettings DatabaseSettings { get; }
+    }
+}

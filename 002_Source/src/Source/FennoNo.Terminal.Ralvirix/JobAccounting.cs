@@ -1,0 +1,8 @@
+namespace Ralvirix.Core
+{
+    public enum JobAccounting
+    {
+        Disabled = 0,
+        Enabled = 1
+    }
+}

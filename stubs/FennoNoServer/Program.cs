@@ -1,7 +1,8 @@
 // Stand-in for the FennoNo print-management server: serves what FennoNoService and WebSocketClient of the
 // package call (token, server config, certificates, hello, heartbeat, terminal registration, scan submit,
 // job cancel, the messages websocket) from its own state, and creates terminals by calling the package.
-// Its own routes under /stub/ let a user or a test publish topics, change the license and read what came.
+// Its own routes under /stub/ let a user or a test publish topics, change a section of the config
+// (publishing license.change or settings.change) and read what came.
 using System.Collections.Concurrent;
 using System.Net.WebSockets;
 using System.Security.Cryptography;
@@ -113,10 +114,10 @@ app.MapGet("/stub/terminals", () => new { terminals = state.Terminals, heartbeat
 app.MapGet("/stub/recorded", () => state.Recorded);
 app.MapGet("/stub/subscriptions", () => state.Clients.SelectMany(client => client.Subscriptions.Values));
 app.MapPost("/stub/publish/{topic}", async (string topic) => new { delivered = await state.PublishAsync(topic) });
-app.MapPut("/stub/license", async (JsonObject license) =>
+app.MapPut("/stub/config/{section}", async (string section, JsonNode value) =>
 {
-    state.Config["license"] = license.DeepClone();
-    return new { delivered = await state.PublishAsync("license.change") };
+    state.Config[section] = value.DeepClone();
+    return new { delivered = await state.PublishAsync(section == "license" ? "license.change" : "settings.change") };
 });
 
 app.Run();

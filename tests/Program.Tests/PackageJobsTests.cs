@@ -88,7 +88,7 @@ public class PackageJobsTests : IClassFixture<InstalledPackageFixture>
         var configCalls = ServiceProcess.CountOf(_service.ServerOutput, "GET /api/v3/server/config");
 
         await _service.Server.PostAsync("stub/publish/settings.change", null);
-        await _service.Server.PutAsync("stub/license", ServiceProcess.Json("{\"specialEdition\":\"EDU\",\"warning\":null}"));
+        await _service.Server.PutAsync("stub/config/license", ServiceProcess.Json("{\"specialEdition\":\"EDU\",\"warning\":null}"));
         await _service.Server.PostAsync("stub/publish/terminal.themeVisualsChanged", null);
 
         await _service.WaitForLogAsync("Processing settings.change");

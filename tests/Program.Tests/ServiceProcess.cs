@@ -66,19 +66,23 @@ public sealed class ServiceProcess : IAsyncDisposable
         }
 
         _service = Start(Path.Combine(Root, "002_Source", "bin", Configuration, "net10.0", "Ralvirix.dll"), $"-m debug -p {PackagePort}", _ => { });
-        await WaitUntilAsync(async () =>
-        {
-            try
-            {
-                await Package.GetAsync("api/v2/qr");
-                return true;
-            }
-            catch (HttpRequestException)
-            {
-                return false;
-            }
-        });
+        await WaitUntilAnswersAsync(Package, "api/v2/qr");
+        if (withServer)
+            await WaitUntilAnswersAsync(Server, "stub/recorded");
     }
+
+    private static Task WaitUntilAnswersAsync(HttpClient client, string path) => WaitUntilAsync(async () =>
+    {
+        try
+        {
+            await client.GetAsync(path);
+            return true;
+        }
+        catch (HttpRequestException)
+        {
+            return false;
+        }
+    }, client.BaseAddress + path);
 
     public Task<HttpResponseMessage> InstallPackageAsync(HttpMethod method, string secret = Secret)
     {
@@ -142,13 +146,25 @@ public sealed class ServiceProcess : IAsyncDisposable
         return process;
     }
 
+    // Below the ephemeral range, so that no port handed out by the system to another socket is taken twice.
+    private static int _lastPort = 20000 + Environment.ProcessId % 10000;
+
     private static int FreePort()
     {
-        var listener = new TcpListener(IPAddress.Loopback, 0);
-        listener.Start();
-        var port = ((IPEndPoint)listener.LocalEndpoint).Port;
-        listener.Stop();
-        return port;
+        while (true)
+        {
+            var port = Interlocked.Increment(ref _lastPort);
+            try
+            {
+                var listener = new TcpListener(IPAddress.Loopback, port);
+                listener.Start();
+                listener.Stop();
+                return port;
+            }
+            catch (SocketException)
+            {
+            }
+        }
     }
 
     public async ValueTask DisposeAsync()

@@ -86,7 +86,7 @@ public class TerminalController : Controller
                 _logger.LogInformation("Terminal with id {} not found. It has been probably already deleted.", id);
             }
             
-            return new ObjectResult(new { Log = log }) { StatusCode = 204 };
+            return new ObjectResult(new { Log = log }) { StatusCode = 200 };
         }
         catch (InstallationException e)
         {

@@ -127,6 +127,20 @@ public sealed class ServiceProcess : IAsyncDisposable
         return _service.ExitCode;
     }
 
+    private static int _lastPrinter = 9;
+    private readonly List<Process> _printers = new();
+
+    /// <summary>The printer stand-in on a loopback address of its own, its terminal app connecting to the package.</summary>
+    public PrinterProcess StartPrinter(string id = null, string version = null, string address = null)
+    {
+        var printer = new PrinterProcess(address ?? $"127.0.1.{Interlocked.Increment(ref _lastPrinter)}");
+        var arguments = $"--address {printer.Address} --package {Package.BaseAddress}" + (id == null ? "" : $" --id {id}") + (version == null ? "" : $" --version {version}");
+        var process = Start(Path.Combine(Root, "stubs", "Printer", "bin", Configuration, "net10.0", "Printer.dll"), arguments, printer.Add);
+        lock (_printers) _printers.Add(process);
+        printer.Process = process;
+        return printer;
+    }
+
     private Process Start(string dll, string arguments, Action<string> output)
     {
         var process = new Process
@@ -169,7 +183,7 @@ public sealed class ServiceProcess : IAsyncDisposable
 
     public async ValueTask DisposeAsync()
     {
-        foreach (var process in new[] { _service, _server })
+        foreach (var process in _printers.Concat(new[] { _service, _server }))
         {
             if (process is { HasExited: false })
             {
@@ -185,5 +199,35 @@ public sealed class ServiceProcess : IAsyncDisposable
         catch (IOException)
         {
         }
+    }
+}
+
+public sealed class PrinterProcess
+{
+    private readonly StringBuilder _output = new();
+
+    public PrinterProcess(string address)
+    {
+        Address = address;
+    }
+
+    public string Address { get; }
+    public Process Process { get; set; }
+    public string Output { get { lock (_output) return _output.ToString(); } }
+
+    public string TerminalId => System.Text.RegularExpressions.Regex.Matches(Output, "Config received for terminal (\\d+)").LastOrDefault()?.Groups[1].Value;
+
+    public void Add(string line)
+    {
+        lock (_output) _output.AppendLine(line);
+    }
+
+    public Task WaitForAsync(string text, int occurrences = 1) =>
+        ServiceProcess.WaitUntilAsync(() => Task.FromResult(ServiceProcess.CountOf(Output, text) >= occurrences), $"'{text}' from printer {Address}");
+
+    public void Stop()
+    {
+        Process.Kill();
+        Process.WaitForExit();
     }
 }

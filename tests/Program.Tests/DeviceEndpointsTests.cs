@@ -18,9 +18,10 @@ public class DeviceEndpointsTests : IClassFixture<InstalledPackageFixture>
     [Fact]
     public async Task LogMessages_AreWrittenWithTheTerminalsIdAndIp_AnUnknownLevelIsAnError()
     {
+        var paperLow = "paper low " + Guid.NewGuid();
         var request = new HttpRequestMessage(HttpMethod.Post, "api/v2/log/101/message")
         {
-            Content = ServiceProcess.Json("[{\"level\":\"WARNING\",\"date\":\"2026-12-10T10:00:00+00:00\",\"message\":\"paper low\",\"context\":\"tray.js\",\"lineNumber\":7,\"stack\":\"\"}," +
+            Content = ServiceProcess.Json("[{\"level\":\"WARNING\",\"date\":\"2026-12-10T10:00:00+00:00\",\"message\":\"" + paperLow + "\",\"context\":\"tray.js\",\"lineNumber\":7,\"stack\":\"\"}," +
                                           "{\"level\":\"LOUD\",\"date\":\"2026-12-10T10:00:01+00:00\",\"message\":\"odd\"}," +
                                           "{\"level\":\"INFO\",\"date\":\"2026-12-10T10:00:02+00:00\",\"message\":\"user logged in\"}]")
         };
@@ -28,9 +29,23 @@ public class DeviceEndpointsTests : IClassFixture<InstalledPackageFixture>
 
         Assert.Equal(HttpStatusCode.OK, (await _service.Package.SendAsync(request)).StatusCode);
 
-        await _service.WaitForLogAsync("[EMBEDDED] Terminal ip=127.0.0.2 id=101 | paper low");
+        await _service.WaitForLogAsync("[EMBEDDED] Terminal ip=127.0.0.2 id=101 | " + paperLow);
         await _service.WaitForLogAsync("[EMBEDDED] Terminal ip=127.0.0.2 id=101 | user logged in");
         Assert.Contains("ERROR - Exception when trying from terminal \"101\" to log message", _service.Log());
+        await ServiceProcess.WaitUntilAsync(async () => await LogDatabaseContextOfAsync(paperLow) == "[EMBEDDED] term=101 | ip=127.0.0.2",
+            "the entry in the server's log database");
+    }
+
+    /// <summary>The server's log database, on Firebird (stubs/prerequisites.sh).</summary>
+    private static async Task<string> LogDatabaseContextOfAsync(string text)
+    {
+        await using var connection = new FirebirdSql.Data.FirebirdClient.FbConnection(
+            "DataSource=localhost;Database=/var/lib/firebird/3.0/data/MYQLOG.FDB;User=RALVIRIX;Password=ralvirix");
+        await connection.OpenAsync();
+        await using var command = new FirebirdSql.Data.FirebirdClient.FbCommand(
+            "SELECT CONTEXT_TEXT FROM LOG_RECORDS WHERE MESSAGE_TEXT = @text AND RECORD_TYPE = 1 AND SRC_FILE = 'tray.js' AND SRC_LINE = 7", connection);
+        command.Parameters.AddWithValue("@text", text);
+        return (string)await command.ExecuteScalarAsync();
     }
 
     [Fact]

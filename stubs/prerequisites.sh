@@ -14,11 +14,12 @@ if [ ${#missing[@]} -gt 0 ]; then
     DEBIAN_FRONTEND=noninteractive apt-get install -y -qq "${missing[@]}" >/dev/null
 fi
 
-if ! pgrep -x snmpd >/dev/null; then
+# Whether each one listens, not whether a process of that name exists (an ended one may linger as a zombie).
+if ! ss -lun | grep -q '127.0.0.1:161 '; then
     /usr/sbin/snmpd -Lf /dev/null -u Debian-snmp -g Debian-snmp -p /run/snmpd.pid
 fi
 
-if ! pgrep -x firebird >/dev/null; then
+if ! ss -ltn | grep -q ':3050 '; then
     /etc/init.d/firebird3.0 start
 fi
 if [ ! -f /var/lib/firebird/3.0/data/MYQLOG.FDB ]; then

@@ -79,6 +79,7 @@ public class PrinterJobsTests : IClassFixture<ActivePrinterFixture>
         Assert.Contains("@PJL SET BILLINGCODE = \\\"FennoNo_9IX_16_7\\\"", await started.Content.ReadAsStringAsync());
         await _printer.WaitForAsync("Printing job 12345 of user 42");
         Assert.Equal(HttpStatusCode.NotFound, unknown.StatusCode);
+        await PostAsync($"{_terminal}/release/12345/finish", "{\"success\":true}");
     }
 
     [Fact]

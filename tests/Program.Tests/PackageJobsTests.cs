@@ -35,7 +35,7 @@ public class PackageJobsTests : IClassFixture<InstalledPackageFixture>
         Assert.Contains("settings.change", subscriptions);
         Assert.Contains("license.change", subscriptions);
         Assert.Contains("terminal.themeVisualsChanged", subscriptions);
-        Assert.Contains("GET /api/v3/certificates/ca", _service.ServerOutput);
+        await _service.WaitForServerAsync("GET /api/v3/certificates/ca");
         await _service.WaitForLogAsync("Service ralvirix-1 will be registered");
     }
 

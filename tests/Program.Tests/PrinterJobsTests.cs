@@ -48,8 +48,8 @@ public class PrinterJobsTests : IClassFixture<ActivePrinterFixture>
     {
         var output = _printer.Output;
         Assert.True(output.IndexOf("Subscription answered: ConfigurationPending") < output.IndexOf("Subscription answered: Ok"));
-        Assert.Contains($"Registering a terminal at {_printer.Address} as {_printer.TerminalId}", _service.ServerOutput);
-        Assert.Contains($"Hello of terminal {_printer.TerminalId}: Success", _service.ServerOutput);
+        await _service.WaitForServerAsync($"Registering a terminal at {_printer.Address} as {_printer.TerminalId}");
+        await _service.WaitForServerAsync($"Hello of terminal {_printer.TerminalId}: Success");
         await ServiceProcess.WaitUntilAsync(async () => (await _service.Server.GetStringAsync("stub/terminals")).Contains("\"idle\":"), "a heartbeat with status");
     }
 

@@ -40,7 +40,7 @@ public class ServiceLifecycleTests
 
         (await service.InstallPackageAsync(HttpMethod.Post, "wrong-secret")).EnsureSuccessStatusCode();
         await service.WaitForLogAsync("Can't get authentication token");
-        Assert.Contains("Refused credentials of client ralvirix-terminals", service.ServerOutput);
+        await service.WaitForServerAsync("Refused credentials of client ralvirix-terminals");
 
         (await service.InstallPackageAsync(HttpMethod.Put)).EnsureSuccessStatusCode();
         await service.WaitForLogAsync("Successfully subscribing a topic", 3);

@@ -104,6 +104,9 @@ public sealed class ServiceProcess : IAsyncDisposable
     public Task WaitForLogAsync(string text, int occurrences = 1) =>
         WaitUntilAsync(() => Task.FromResult(CountOf(Log(), text) >= occurrences), $"'{text}' in terminal.log");
 
+    public Task WaitForServerAsync(string text) =>
+        WaitUntilAsync(() => Task.FromResult(ServerOutput.Contains(text)), $"'{text}' from the server stand-in");
+
     public static int CountOf(string haystack, string needle) =>
         (haystack.Length - haystack.Replace(needle, "").Length) / needle.Length;
 

@@ -21,6 +21,10 @@ fi
 
 if ! ss -ltn | grep -q ':3050 '; then
     /etc/init.d/firebird3.0 start
+    for _ in $(seq 30); do
+        ss -ltn | grep -q ':3050 ' && break
+        sleep 1
+    done
 fi
 if [ ! -f /var/lib/firebird/3.0/data/MYQLOG.FDB ]; then
     . /etc/firebird/3.0/SYSDBA.password

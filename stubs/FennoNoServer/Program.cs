@@ -1,6 +1,6 @@
 // Stand-in for the FennoNo print-management server: serves what FennoNoService and WebSocketClient of the
 // package call (token, server config, certificates, hello, heartbeat, terminal registration, scan submit,
-// job cancel, the messages websocket) from its own state, and creates terminals by calling the package.
+// the messages websocket) from its own state, and creates terminals by calling the package.
 // Its own routes under /stub/ let a user or a test publish topics, change a section of the config
 // (publishing license.change or settings.change) and read what came.
 using System.Collections.Concurrent;
@@ -86,12 +86,6 @@ app.MapPost("/api/v3/scanProfiles/{id}/submit", (string id, JsonObject body) =>
 {
     state.Recorded.Add(new JsonObject { ["scanProfile"] = id, ["submission"] = body.DeepClone() });
     log.LogInformation("Scan submitted to profile {Id}: {Body}", id, body.ToJsonString());
-    return Results.Ok();
-});
-
-app.MapPost("/api/v3/jobs/release/cancel", (JsonObject body) =>
-{
-    state.Recorded.Add(new JsonObject { ["cancel"] = body.DeepClone() });
     return Results.Ok();
 });
 

@@ -66,8 +66,6 @@ namespace SnmpSharpNet
         }
 
         public byte[] Value { get; }
-
-        public override string ToString() => Encoding.UTF8.GetString(Value);
     }
 
     public class Oid
@@ -122,8 +120,6 @@ namespace SnmpSharpNet
     {
         private readonly List<Vb> _items = new();
 
-        public int Count => _items.Count;
-
         public void Add(string oid) => _items.Add(new Vb(new Oid(oid), new AsnType(SnmpConstants.Null, "Null")));
 
         public void Add(Vb vb) => _items.Add(vb);
@@ -168,10 +164,6 @@ namespace SnmpSharpNet
 
     public class SnmpPacket
     {
-        public SnmpVersion Version { get; set; }
-
-        public OctetString Community { get; set; }
-
         public Pdu Pdu { get; set; }
     }
 
@@ -228,11 +220,9 @@ namespace SnmpSharpNet
         public static SnmpPacket DecodeMessage(byte[] data)
         {
             var message = new Reader(Read(new Reader(data), SnmpConstants.Sequence));
-            var packet = new SnmpPacket
-            {
-                Version = (SnmpVersion)(int)ReadInteger(message),
-                Community = new OctetString(Encoding.UTF8.GetString(Read(message, SnmpConstants.OctetStringType)))
-            };
+            message.Next();
+            message.Next();
+            var packet = new SnmpPacket();
             var pdu = new Reader(Read(message, SnmpConstants.GetResponse));
             packet.Pdu = new Pdu
             {

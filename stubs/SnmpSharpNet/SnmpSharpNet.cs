@@ -220,8 +220,8 @@ namespace SnmpSharpNet
         public static SnmpPacket DecodeMessage(byte[] data)
         {
             var message = new Reader(Read(new Reader(data), SnmpConstants.Sequence));
-            message.Next();
-            message.Next();
+            message.Next(); // version
+            message.Next(); // community
             var packet = new SnmpPacket();
             var pdu = new Reader(Read(message, SnmpConstants.GetResponse));
             packet.Pdu = new Pdu

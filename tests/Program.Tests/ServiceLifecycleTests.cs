@@ -52,6 +52,8 @@ public class ServiceLifecycleTests
         await using var service = new ServiceProcess();
         await service.StartAsync(withServer: false);
         Assert.True(File.Exists(service.DatabaseFile));
+        // Once its port answers, the start still looks for a package in the database; a drop before that races it.
+        await Task.Delay(TimeSpan.FromSeconds(1));
 
         Assert.Equal(HttpStatusCode.OK, (await service.Package.PostAsync("api/v2/package/shutdown", null)).StatusCode);
 

@@ -32,6 +32,8 @@ public class RalvirixRulesTests
             "@PJL SET AUTHENTICATIONENCRYPTSETTING = 0"
         }, commands);
         Assert.Equal(12345, Base36.BaseToLong("9IX"));
+        Assert.Equal("10000000000", Base36.LongToBase(3656158440062976)); // 36^10
+        Assert.Equal("1Y2P0IJ32E8E7", Base36.LongToBase(long.MaxValue));
     }
 
     [Fact]

@@ -24,7 +24,7 @@ namespace Ralvirix.Core
 		public static string LongToBase(long value)
 		{
 			var radix = BaseChars.Length;
-			var chars = new char[Math.Max((int)Math.Ceiling(Math.Log(value + 1, radix)), 1)];
+			var chars = new char[Math.Max((int)Math.Ceiling(Math.Log(value + 1d, radix)), 1) + 1]; // one spare digit: Math.Log can round a power of 36 down to its exponent
 
 			int i = chars.Length;
 			do

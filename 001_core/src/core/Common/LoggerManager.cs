@@ -85,7 +85,7 @@ namespace Core.Common
                     new DatabaseParameterInfo("recordType", new SimpleLayout("${intLevelTranslator}")),
                     new DatabaseParameterInfo("creationDate", new SimpleLayout(@"${whenEmpty:whenEmpty=${date:format=yyyy-MM-dd HH\:mm\:ss}:inner=${event-properties:Date}}")),
                     new DatabaseParameterInfo("subsystemName", new SimpleLayout(terminalName)),
-                    new DatabaseParameterInfo("context", new SimpleLayout(@"${when:when='${event-properties:Tag}'=='':inner=:else=[${event-properties:Tag}] }${when:when='${event-properties:TerminalIp}'=='':inner=:else=term=${event-properties:TerminalId} | ip=${event-properties:TerminalIp}")),
+                    new DatabaseParameterInfo("context", new SimpleLayout(@"${when:when='${event-properties:Tag}'=='':inner=:else=[${event-properties:Tag}] }${when:when='${event-properties:TerminalIp}'=='':inner=:else=term=${event-properties:TerminalId} | ip=${event-properties:TerminalIp}}")),
                     new DatabaseParameterInfo("text", new SimpleLayout("${message}")),
                     new DatabaseParameterInfo("srcFile",new SimpleLayout(@"${whenEmpty:whenEmpty=${callsite}:inner=${event-properties:Context}}")),
                     new DatabaseParameterInfo("srcLine", new SimpleLayout("${whenEmpty:whenEmpty=${callsite-linenumber}:inner=${event-properties:LineNumber}}")),

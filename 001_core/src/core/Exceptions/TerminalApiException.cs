@@ -27,4 +27,11 @@ public class TerminalApiException : Exception
     }
 
     public TerminalApiErrorDto Error { get; }
+
+    [Obsolete("Formatter-based serialization is obsolete", DiagnosticId = "SYSLIB0051")]
+    public override void GetObjectData(SerializationInfo info, StreamingContext context)
+    {
+        base.GetObjectData(info, context);
+        info.AddValue(nameof(Error), Error);
+    }
 }

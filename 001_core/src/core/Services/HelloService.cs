@@ -65,7 +65,7 @@ public class HelloService : IHostedService
             cancellationToken.IsCancellationRequested);
         if (_hbWork == null && _helloWork == null) return;
         _cts.Cancel();
-        await Task.WhenAny(_hbWork, _helloWork, Task.Delay(Timeout.Infinite, _cts.Token));
+        await Task.WhenAny(_hbWork, _helloWork, Task.Delay(Timeout.Infinite, cancellationToken));
     }
 
 

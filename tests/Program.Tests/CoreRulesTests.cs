@@ -1,3 +1,5 @@
+using System.Reflection;
+using Core.Core;
 using Core.Helpers;
 using Core.Service;
 using Core.Utils;
@@ -18,7 +20,21 @@ public class CoreRulesTests
             json.MaskJsonFields("b.code"));
         Assert.Equal("{\"pin\":\"1\",\"a\":{\"pin\":\"----Masked----\",\"code\":\"3\"},\"b\":{\"code\":\"4\",\"c\":{\"code\":\"5\"}},\"adminPin\":\"----Masked----\"}",
             json.MaskJsonFields("*.pin", "adminPin"));
-        Assert.Equal("not json", "not json".MaskJsonFields());
+        Assert.Equal("----Masked----", "{\"pin\":\"1234\"".MaskJsonFields("pin"));
+    }
+
+    [Fact]
+    public async Task TerminalRegister_CancelledWaits_ReleaseNoLockTheyDidNotTake()
+    {
+        var register = new TerminalRegister(NullLogger<TerminalRegister>.Instance, null);
+        using var cancellation = new CancellationTokenSource();
+        var poll = register.PollWaitingTerminalsAsync(10, cancellation.Token);
+        cancellation.Cancel();
+
+        await Assert.ThrowsAnyAsync<OperationCanceledException>(() => poll);
+        await Assert.ThrowsAnyAsync<OperationCanceledException>(() => register.GetTerminalAsync("101", cancellation.Token));
+        foreach (var name in new[] { "_waitingTerminalsLock", "_activeTerminalsLock" })
+            Assert.Equal(1, ((SemaphoreSlim)typeof(TerminalRegister).GetField(name, BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(register)!).CurrentCount);
     }
 
     [Fact]

@@ -16,7 +16,7 @@ public class DeviceEndpointsTests : IClassFixture<InstalledPackageFixture>
     }
 
     [Fact]
-    public async Task LogMessages_AreWrittenWithTheTerminalsIdAndIp_AnUnknownLevelIsAnError()
+    public async Task LogMessages_AreWrittenWithTheTerminalsIdAndIp_WithoutProxyTheConnectionsIp_AnUnknownLevelIsAnError()
     {
         var paperLow = "paper low " + Guid.NewGuid();
         var request = new HttpRequestMessage(HttpMethod.Post, "api/v2/log/101/message")
@@ -28,9 +28,13 @@ public class DeviceEndpointsTests : IClassFixture<InstalledPackageFixture>
         request.Headers.Add("X-Forwarded-For", "127.0.0.2");
 
         Assert.Equal(HttpStatusCode.OK, (await _service.Package.SendAsync(request)).StatusCode);
+        var direct = "paper out " + Guid.NewGuid();
+        Assert.Equal(HttpStatusCode.OK, (await _service.Package.PostAsync("api/v2/log/101/message",
+            ServiceProcess.Json("[{\"level\":\"WARNING\",\"date\":\"2026-12-10T10:00:03+00:00\",\"message\":\"" + direct + "\"}]"))).StatusCode);
 
         await _service.WaitForLogAsync("[EMBEDDED] Terminal ip=127.0.0.2 id=101 | " + paperLow);
         await _service.WaitForLogAsync("[EMBEDDED] Terminal ip=127.0.0.2 id=101 | user logged in");
+        await _service.WaitForLogAsync("[EMBEDDED] Terminal ip=::ffff:127.0.0.1 id=101 | " + direct);
         Assert.Contains("ERROR - Exception when trying from terminal \"101\" to log message", _service.Log());
         await ServiceProcess.WaitUntilAsync(async () => await LogDatabaseContextOfAsync(paperLow) == "[EMBEDDED] term=101 | ip=127.0.0.2",
             "the entry in the server's log database");

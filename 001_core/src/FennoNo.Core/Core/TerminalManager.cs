@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Net;
+using System.Net.Sockets;
 using System.Threading;
 using System.Threading.Tasks;
 using Core.Controllers.DTOs;
@@ -237,7 +238,14 @@ public abstract class TerminalManager : ITerminalManager
                     return true;
                 }
 
-                return Dns.GetHostAddresses(terminal.TerminalModel.PrinterAddress).Any(ipAddress => ipAddress.MapToIPv4().ToString() == terminalAddress);
+                try
+                {
+                    return Dns.GetHostAddresses(terminal.TerminalModel.PrinterAddress).Any(ipAddress => ipAddress.MapToIPv4().ToString() == terminalAddress);
+                }
+                catch (SocketException)
+                {
+                    return false;
+                }
             });
 
         return terminal;
@@ -298,7 +306,7 @@ public abstract class TerminalManager : ITerminalManager
 
         public void Log<TState>(LogLevel logLevel, EventId eventId, TState state, Exception? exception, Func<TState, Exception?, string> formatter)
         {
-            _logRecorded.Add(formatter(state, exception));
+            lock (_logRecorded) _logRecorded.Add(formatter(state, exception));
             _origin.Log(logLevel, eventId, state, exception, formatter);
         }
 

@@ -88,7 +88,8 @@ namespace Core.Service
             {
                 LoggerManager.Global.Error(e, "Service was not initialized, stopping the service");
                 Cts.Cancel();
-                await _webHost.StopAsync();
+                if (_webHost != null)
+                    await _webHost.StopAsync();
                 _stopTask.SetResult();
                 
                 return false;

@@ -70,12 +70,12 @@ public class WebSocketClient : IWebSocketClient, IDisposable
             return;
         }
         
-        var task = new Task(async () => await  StartAsync(), _cancellationToken, TaskCreationOptions.LongRunning);
+        var task = new Task(async () => await  StartAsync(token), _cancellationToken, TaskCreationOptions.LongRunning);
         
         task.Start();
     }
 
-    private async Task StartAsync()
+    private async Task StartAsync(CancellationToken token)
     {
         var exitEvent = new ManualResetEventSlim();
         
@@ -109,7 +109,11 @@ public class WebSocketClient : IWebSocketClient, IDisposable
             await _client.Start();
             _logger.LogDebug("Web socket is started");
             
-            exitEvent.Wait(_cancellationToken);
+            exitEvent.Wait(token);
+        }
+        catch (OperationCanceledException) when (token.IsCancellationRequested)
+        {
+            // The host stops
         }
         catch (Exception e)
         {
@@ -189,26 +193,29 @@ public class WebSocketClient : IWebSocketClient, IDisposable
 
     private void UnsubscribeEvents()
     {
-        foreach (var id in _subscriptionIds)
+        lock (_subscriptionIds)
         {
-            try
+            foreach (var id in _subscriptionIds)
             {
-                var request = new UnsubscribeRequest(new UnsubscribeData
+                try
                 {
-                    Id = id
-                });
+                    var request = new UnsubscribeRequest(new UnsubscribeData
+                    {
+                        Id = id
+                    });
                     
-                var serializedRequest = JsonConvert.SerializeObject(request, _jsonSerializerSettings);
-                _logger.LogDebug("Un-subscribing {}", id);
-                _client.Send(serializedRequest);
+                    var serializedRequest = JsonConvert.SerializeObject(request, _jsonSerializerSettings);
+                    _logger.LogDebug("Un-subscribing {}", id);
+                    _client.Send(serializedRequest);
+                }
+                catch (Exception e)
+                {
+                    _logger.LogError(e, "Error when un-subscribing {}", id);
+                }
             }
-            catch (Exception e)
-            {
-                _logger.LogError(e, "Error when un-subscribing {}", id);
-            }
-        }
             
-        _subscriptionIds.Clear();
+            _subscriptionIds.Clear();
+        }
     }
 
     protected async Task SubscribeTopicAsync(string topic)
@@ -262,7 +269,7 @@ public class WebSocketClient : IWebSocketClient, IDisposable
     private void ProcessResultData(string data)
     {
         _logger.LogDebug("Successfully subscribing a topic. SubscriptionId: {}", data);
-        _subscriptionIds.Add(Convert.ToInt32(data));
+        lock (_subscriptionIds) _subscriptionIds.Add(Convert.ToInt32(data));
     }
 
     private async Task ProcessMessageDataAsync(string data)

@@ -1,5 +1,7 @@
 using System;
 using Core.Common;
+using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
 
 namespace Core.Helpers;
 
@@ -35,15 +37,13 @@ public static class MaskJsonFieldExtensions
     {
         try
         {
-            return JsonMasking.JsonMasking.MaskFields(value, maskedFields, Mask)
-                .Replace("\n", "")
-                .Replace("\r", "")
-                .Replace(" ", "");
+            return JToken.Parse(JsonMasking.JsonMasking.MaskFields(value, maskedFields, Mask))
+                .ToString(Formatting.None);
         }
         catch (Exception ex)
         {
-            LoggerManager.Global.Warn(ex, $"String could not be masked, same value will be returned - String value: {value}. (Only strings with json format can be masked)");
-            return value;
+            LoggerManager.Global.Warn(ex, "String could not be masked, the mask will be returned. (Only strings with json format can be masked)");
+            return Mask;
         }
     }
 }

@@ -39,9 +39,9 @@ public class TerminalRegister
     public async Task AddWaitingTerminals(IEnumerable<TerminalConnection.TerminalConnection> terminalConnections,
         CancellationToken cts = default)
     {
+        await _waitingTerminalsLock.WaitAsync(cts);
         try
         {
-            await _waitingTerminalsLock.WaitAsync(cts);
             foreach (var terminalConnection in terminalConnections)
                 _waitingTerminals[terminalConnection.TerminalId] = terminalConnection;
 
@@ -56,9 +56,9 @@ public class TerminalRegister
     public async Task AddWaitingTerminal(TerminalConnection.TerminalConnection terminalConnection,
         CancellationToken cts = default)
     {
+        await _waitingTerminalsLock.WaitAsync(cts);
         try
         {
-            await _waitingTerminalsLock.WaitAsync(cts);
             _waitingTerminals[terminalConnection.TerminalId] = terminalConnection;
             _hasMoreWaitingTerminals.Set();
         }
@@ -71,10 +71,10 @@ public class TerminalRegister
     public async Task<TerminalConnection.TerminalConnection[]> PollWaitingTerminalsAsync(int maxSize,
         CancellationToken cts = default)
     {
+        await _hasMoreWaitingTerminals.WaitAsync(cts);
+        await _waitingTerminalsLock.WaitAsync(cts);
         try
         {
-            await _hasMoreWaitingTerminals.WaitAsync(cts);
-            await _waitingTerminalsLock.WaitAsync(cts);
             var terminals = _waitingTerminals.Values.Take(maxSize).ToArray();
             foreach (var terminal in terminals)
                 _waitingTerminals.Remove(terminal.TerminalId);
@@ -91,10 +91,10 @@ public class TerminalRegister
     public async Task AddActiveTerminal(TerminalConnection.TerminalConnection newActiveTerminal,
         CancellationToken cts = default)
     {
+        _logger.LogInformation("Adding active terminal: {TerminalId}", newActiveTerminal.TerminalId);
+        await _activeTerminalsLock.WaitAsync(cts);
         try
         {
-            _logger.LogInformation("Adding active terminal: {TerminalId}", newActiveTerminal.TerminalId);
-            await _activeTerminalsLock.WaitAsync(cts);
             _activeTerminals[newActiveTerminal.TerminalId] = newActiveTerminal;
             newActiveTerminal.TerminalStatusChanged += sender => ActiveTerminalsStatusChanges?.Invoke(this);
             ActiveTerminalsStatusChanges?.Invoke(this);
@@ -108,10 +108,12 @@ public class TerminalRegister
     public async Task<TerminalConnection.TerminalConnection?> GetTerminalAsync(string id,
         CancellationToken cts = default)
     {
+        await _activeTerminalsLock.WaitAsync(cts);
+        var waitingLockTaken = false;
         try
         {
-            await _activeTerminalsLock.WaitAsync(cts);
             await _waitingTerminalsLock.WaitAsync(cts);
+            waitingLockTaken = true;
             if (_waitingTerminals.TryGetValue(id, out var waitingTerminalConnection)) return waitingTerminalConnection;
 
             if (_activeTerminals.TryGetValue(id, out var activeTerminalConnection)) return activeTerminalConnection;
@@ -119,7 +121,7 @@ public class TerminalRegister
         finally
         {
             _activeTerminalsLock.Release();
-            _waitingTerminalsLock.Release();
+            if (waitingLockTaken) _waitingTerminalsLock.Release();
         }
 
         return null;
@@ -128,9 +130,9 @@ public class TerminalRegister
     public async Task<Dictionary<string, TerminalConnection.TerminalConnection>> GetActiveTerminals(
         CancellationToken cts = default)
     {
+        await _activeTerminalsLock.WaitAsync(cts);
         try
         {
-            await _activeTerminalsLock.WaitAsync(cts);
             return _activeTerminals.ToDictionary(pair => pair.Key, pair => pair.Value);
         }
         finally
@@ -142,9 +144,9 @@ public class TerminalRegister
     public async Task<Dictionary<string, TerminalConnection.TerminalConnection>> GetWaitingTerminals(
         CancellationToken cts = default)
     {
+        await _waitingTerminalsLock.WaitAsync(cts);
         try
         {
-            await _waitingTerminalsLock.WaitAsync(cts);
             return _waitingTerminals.ToDictionary(pair => pair.Key, pair => pair.Value);
         }
         finally
@@ -156,10 +158,12 @@ public class TerminalRegister
     public async Task RemoveTerminalAsync(TerminalConnection.TerminalConnection terminalConnection,
         CancellationToken cts = default)
     {
+        await _activeTerminalsLock.WaitAsync(cts);
+        var waitingLockTaken = false;
         try
         {
-            await _activeTerminalsLock.WaitAsync(cts);
             await _waitingTerminalsLock.WaitAsync(cts);
+            waitingLockTaken = true;
             if (_waitingTerminals.TryGetValue(terminalConnection.TerminalId, out var value) &&
                 value == terminalConnection)
                 _waitingTerminals.Remove(terminalConnection.TerminalId);
@@ -170,16 +174,18 @@ public class TerminalRegister
         finally
         {
             _activeTerminalsLock.Release();
-            _waitingTerminalsLock.Release();
+            if (waitingLockTaken) _waitingTerminalsLock.Release();
         }
     }
 
     public async Task ResetActiveTerminals(CancellationToken cts = default)
     {
+        await _activeTerminalsLock.WaitAsync(cts);
+        var waitingLockTaken = false;
         try
         {
-            await _activeTerminalsLock.WaitAsync(cts);
             await _waitingTerminalsLock.WaitAsync(cts);
+            waitingLockTaken = true;
             foreach (var terminal in _activeTerminals.Values)
             {
                 terminal.ConnectionStatus!.Hello = Network.Model.HelloResultResult.Unknown;
@@ -193,16 +199,18 @@ public class TerminalRegister
         finally
         {
             _activeTerminalsLock.Release();
-            _waitingTerminalsLock.Release();
+            if (waitingLockTaken) _waitingTerminalsLock.Release();
         }
     }
 
     public async Task ReconnectTerminal(string id, CancellationToken cts = default)
     {
+        await _activeTerminalsLock.WaitAsync(cts);
+        var waitingLockTaken = false;
         try
         {
-            await _activeTerminalsLock.WaitAsync(cts);
             await _waitingTerminalsLock.WaitAsync(cts);
+            waitingLockTaken = true;
             var found = false;
             if (_activeTerminals.TryGetValue(id, out var activeTerminal))
             {
@@ -223,13 +231,21 @@ public class TerminalRegister
         finally
         {
             _activeTerminalsLock.Release();
-            _waitingTerminalsLock.Release();
+            if (waitingLockTaken) _waitingTerminalsLock.Release();
         }
     }
 
     public bool IsTerminalActive(string id)
     {
-        return _activeTerminals.ContainsKey(id);
+        _activeTerminalsLock.Wait();
+        try
+        {
+            return _activeTerminals.ContainsKey(id);
+        }
+        finally
+        {
+            _activeTerminalsLock.Release();
+        }
     }
 
     public async Task<bool> DiscoveryTerminalAsync(string address)

@@ -1,4 +1,5 @@
 using Core.Controllers.DTOs;
+using Core.Helpers;
 using Microsoft.AspNetCore.Mvc;
 using NLog;
 using LogLevel = NLog.LogLevel;
@@ -41,7 +42,7 @@ namespace Core.Controllers.Device
                         Properties =
                         {
                             ["TerminalId"] = terminalId,
-                            ["TerminalIp"] = Request.Headers["X-Forwarded-For"][0],
+                            ["TerminalIp"] = HttpContext.GetTerminalIp(),
                             ["Date"] = message.Date.DateTime,
                             ["Message"] = message.Message,
                             ["Context"] = message.Context,

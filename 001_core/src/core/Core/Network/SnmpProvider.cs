@@ -27,13 +27,14 @@ public class SnmpProvider
             vbList.Add(oid);
         
         var pdu = Pdu.GetPdu(vbList);
-        var target = new UdpTarget(targetAddress) { Port = port };
+        using var target = new UdpTarget(targetAddress) { Port = port };
         var agentParameters = new AgentParameters(SnmpVersion.Ver1, new OctetString("public"));
         var response = target.Request(pdu, agentParameters);
 
         if (response is null)
         {
             _logger.LogError("SNMP request failed. TargetAddress: {}", targetAddress.ToString());
+            ret = null;
         }
         else
         {
@@ -50,9 +51,9 @@ public class SnmpProvider
             {
                 _logger.LogError("SNMP request failed. TargetAddress: {}, Error code: {}, Error name: {}",
                     targetAddress.ToString(), response.Pdu.ErrorStatus, ((PduErrorStatus)response.Pdu.ErrorStatus).ToString());
+                ret = null;
             }
         }
-        target.Dispose();
         return ret;
     }
 

@@ -152,8 +152,12 @@ namespace Core.Network
             }
 
             var responseLenHeaderBuffer = new byte[4];
-            var responseCommunicationCts = new CancellationTokenSource(_timeout).Token;
-            await _stream.ReadAsync(responseLenHeaderBuffer, 0, responseLenHeaderBuffer.Length, CancellationTokenSource.CreateLinkedTokenSource(_ct, responseCommunicationCts).Token);
+            using var responseCommunicationCts = new CancellationTokenSource(_timeout);
+            using var linkedCts = CancellationTokenSource.CreateLinkedTokenSource(_ct, responseCommunicationCts.Token);
+            if (await _stream.ReadAtLeastAsync(responseLenHeaderBuffer, responseLenHeaderBuffer.Length, false, linkedCts.Token) != responseLenHeaderBuffer.Length)
+            {
+                throw new TcpLinkException("Could not read response length");
+            }
 
             var dataLength = BitConverter.ToInt32(responseLenHeaderBuffer, 0);
 
@@ -167,6 +171,10 @@ namespace Core.Network
             while (count < dataLength)
             {
                 var res = await _stream.ReadAsync(responseBuffer, count, dataLength - count, _ct);
+                if (res == 0)
+                {
+                    throw new TcpLinkException("Could not read response");
+                }
                 count += res;
             }
 
@@ -189,14 +197,14 @@ namespace Core.Network
             {
                 var bHdr = new byte[_fileHdr.Length];
                 var exp = _fileHdr.Length;
-                var read = await _stream.ReadAsync(bHdr, 0, _fileHdr.Length, _ct);
+                var read = await _stream.ReadAtLeastAsync(bHdr, _fileHdr.Length, false, _ct);
                 if (exp != read)
                 {
                     throw new TcpLinkException("Could not read log hdr");
                 }
 
                 var blkLenBytes = new byte[4];
-                read = await _stream.ReadAsync(blkLenBytes, 0, 4, _ct);
+                read = await _stream.ReadAtLeastAsync(blkLenBytes, 4, false, _ct);
                 if (4 != read)
                 {
                     throw new TcpLinkException("Could not read log length");
@@ -218,6 +226,10 @@ namespace Core.Network
                             while (offset < blkLen)
                             {
                                 read = await _stream.ReadAsync(buff, offset, blkLen - offset, _ct);
+                                if (read == 0)
+                                {
+                                    throw new TcpLinkException("Could not read log block");
+                                }
                                 var count = read;
                                 await msInnerDec.WriteAsync(buff, offset, count, _ct);
                                 offset += count;

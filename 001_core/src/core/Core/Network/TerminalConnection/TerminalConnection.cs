@@ -37,6 +37,7 @@ public class TerminalConnection
     public ConnectionStatus ConnectionStatus { get; } = new();
     public event TerminalStatusChangedHandler? TerminalStatusChanged;
     private readonly TaskCompletionSource _disconnectionCompletedTask = new();
+    private readonly SemaphoreSlim _sendLock = new(1);
     public TerminalStatus TerminalStatus { get; private set; } = new();
 
     public TerminalConnection(WebSocket webSocket, string ipAddress, CancellationToken requestAborted, IServiceScopeFactory scopeFactory)
@@ -66,7 +67,8 @@ public class TerminalConnection
 
     public async Task SendMsgAsync<T>(string requestId, TerminalOpCode opCode, T? msg, CancellationToken ct = default)
     {
-        var linkedToken = CancellationTokenSource.CreateLinkedTokenSource(_requestAborted, ct).Token;
+        using var linkedTokenSource = CancellationTokenSource.CreateLinkedTokenSource(_requestAborted, ct);
+        var linkedToken = linkedTokenSource.Token;
         try
         {
             TerminalMessage message = new()
@@ -91,7 +93,15 @@ public class TerminalConnection
             }
             
             var sendBytes = Encoding.UTF8.GetBytes(JsonConvert.SerializeObject(message, _jsonSerializerSettings));
-            await _webSocket.SendAsync(sendBytes, WebSocketMessageType.Text, true, linkedToken);
+            await _sendLock.WaitAsync(linkedToken);
+            try
+            {
+                await _webSocket.SendAsync(sendBytes, WebSocketMessageType.Text, true, linkedToken);
+            }
+            finally
+            {
+                _sendLock.Release();
+            }
         }
         catch (WebSocketException e)
         {

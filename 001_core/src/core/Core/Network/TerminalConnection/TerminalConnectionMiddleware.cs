@@ -44,8 +44,9 @@ public class TerminalConnectionMiddleware
         {
             try
             {
-                var cancellationToken =
-                    CancellationTokenSource.CreateLinkedTokenSource(context.RequestAborted, _hostLifetime.ApplicationStopping).Token;
+                using var cancellationTokenSource =
+                    CancellationTokenSource.CreateLinkedTokenSource(context.RequestAborted, _hostLifetime.ApplicationStopping);
+                var cancellationToken = cancellationTokenSource.Token;
 
                 var webSocket = await context.WebSockets.AcceptWebSocketAsync();
                 _logger.LogTermDebug(terminalIp, null, $"New Terminal Connection initiated.");

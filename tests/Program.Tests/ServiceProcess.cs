@@ -53,7 +53,7 @@ public sealed class ServiceProcess : IAsyncDisposable
     public async Task StartAsync(bool withServer = true)
     {
         Directory.CreateDirectory(DataDir);
-        var settings = await File.ReadAllTextAsync(Path.Combine(Root, "002_Source", "appsettings.Development.json"));
+        var settings = await File.ReadAllTextAsync(Path.Combine(Root, "Ralvirix", "appsettings.Development.json"));
         await File.WriteAllTextAsync(Path.Combine(WorkDir, "appsettings.Development.json"), settings.Replace("/tmp/ralvirix", DataDir));
         await File.WriteAllTextAsync(Path.Combine(DataDir, "services.ini"), $"[Services]\nproxy.port={ServerPort}\n");
         if (withServer && _server == null)
@@ -65,7 +65,7 @@ public sealed class ServiceProcess : IAsyncDisposable
                 });
         }
 
-        _service = Start(Path.Combine(Root, "002_Source", "bin", Configuration, "net10.0", "Ralvirix.dll"), $"-m debug -p {PackagePort}", _ => { });
+        _service = Start(Path.Combine(Root, "Ralvirix", "bin", Configuration, "net10.0", "Ralvirix.dll"), $"-m debug -p {PackagePort}", _ => { });
         await WaitUntilAnswersAsync(Package, "api/v2/qr");
         if (withServer)
             await WaitUntilAnswersAsync(Server, "stub/recorded");

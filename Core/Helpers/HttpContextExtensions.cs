@@ -6,7 +6,7 @@ public static class HttpContextExtensions
 {
     public static string GetTerminalIp(this HttpContext httpContext)
     {
-        var hinfo = httpContext.Request.Headers;
-        return hinfo.ContainsKey("X-Forwarded-For") ? (string)hinfo["X-Forwarded-For"] : httpContext.Connection.RemoteIpAddress.ToString();
+        var headers = httpContext.Request.Headers;
+        return headers.ContainsKey("X-Forwarded-For") ? (string)headers["X-Forwarded-For"] : httpContext.Connection.RemoteIpAddress.ToString();
     }
 }

@@ -46,10 +46,10 @@ public class Startup : StartupBase
         services.AddControllers()
             .AddNewtonsoftJson();
 
-        var httpg = services.AddHttpClient("Default");
+        var httpClientBuilder = services.AddHttpClient("Default");
         if (Configuration.GetValue<bool>(OptionsProvider.DEBUG, false))
         {
-            httpg.ConfigurePrimaryHttpMessageHandler(() => new HttpClientHandler
+            httpClientBuilder.ConfigurePrimaryHttpMessageHandler(() => new HttpClientHandler
             {
                 ServerCertificateCustomValidationCallback = (_, _, _, _) => true
             });

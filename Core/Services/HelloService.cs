@@ -115,7 +115,7 @@ public class HelloService : IHostedService
                             continue;
                         }
 
-                        tasks.Add(processHelloResponse(helloResponse, terminalConnection, ctsToken));                        
+                        tasks.Add(ProcessHelloResponse(helloResponse, terminalConnection, ctsToken));                        
                     }
 
                     int successCount = 0, failureCount = 0;
@@ -161,7 +161,7 @@ public class HelloService : IHostedService
         }
     }
 
-    private async Task<bool> processHelloResponse(HelloResponse helloResponse, TerminalConnection terminalConnection, CancellationToken ctsToken)
+    private async Task<bool> ProcessHelloResponse(HelloResponse helloResponse, TerminalConnection terminalConnection, CancellationToken ctsToken)
     {
         try
         {
@@ -195,10 +195,10 @@ public class HelloService : IHostedService
 
     private async Task HeartBeatWork(CancellationToken ctsToken)
     {
-        var asyncAutoResetEvent = new AsyncManualResetEvent();
+        var statusChangedEvent = new AsyncManualResetEvent();
         _terminalRegister.ActiveTerminalsStatusChanges += _ =>
         {
-            asyncAutoResetEvent.Set();
+            statusChangedEvent.Set();
         };
         
         try
@@ -206,9 +206,9 @@ public class HelloService : IHostedService
             _logger.LogInformation("Starting Heartbeat Thread");
             while (!ctsToken.IsCancellationRequested)
             {
-                await Task.WhenAny(Task.Delay(HeartBeatInterval, ctsToken), asyncAutoResetEvent.WaitAsync(ctsToken));
-                var stateChanged = asyncAutoResetEvent.IsSet;
-                asyncAutoResetEvent.Reset();
+                await Task.WhenAny(Task.Delay(HeartBeatInterval, ctsToken), statusChangedEvent.WaitAsync(ctsToken));
+                var stateChanged = statusChangedEvent.IsSet;
+                statusChangedEvent.Reset();
                 var activeTerminals = await _terminalRegister.GetActiveTerminals(ctsToken);
                 if (activeTerminals is not { Count: > 0 })
                     continue;

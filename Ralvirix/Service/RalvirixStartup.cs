@@ -40,7 +40,7 @@ namespace Ralvirix.Service
             {
                 var settings = Configuration.GetSection("DB").Get<Core.Database.DatabaseSettings>();
 
-                FbConnectionStringBuilder con = new FbConnectionStringBuilder
+                FbConnectionStringBuilder connectionStringBuilder = new FbConnectionStringBuilder
                 {
                     DataSource = settings.DbServer,
                     Database = Path.Combine(PathManager.PathToData, "database.fdb"),
@@ -53,7 +53,7 @@ namespace Ralvirix.Service
                     PacketSize = 8192,
                     Pooling = true
                 };
-                options.UseFirebird(con.ConnectionString);
+                options.UseFirebird(connectionStringBuilder.ConnectionString);
             }, ServiceLifetime.Singleton);
         }
     }

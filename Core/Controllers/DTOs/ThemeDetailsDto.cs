@@ -22,7 +22,7 @@ public class Sprite
     public string spriteUrl { get; set; }
 }
 
-public class ColorScheme2
+public class StyleColorScheme
 {
     public string enabled { get; set; }
     public string pressed { get; set; }
@@ -33,7 +33,7 @@ public class Style
 {
     public string id { get; set; }
     public string name { get; set; }
-    public ColorScheme2 colorScheme { get; set; }
+    public StyleColorScheme colorScheme { get; set; }
     public int pos { get; set; }
     public object iconUrl { get; set; }
 }

@@ -168,14 +168,14 @@ public class TerminalController : Controller
     public async Task<IActionResult> DownloadLogs(
         [FromRoute] string terminalId)
     {
-        var terminalModel = await _terminalManager.FindAsync(terminalId, HttpContext.RequestAborted);
-        if (terminalModel == null) return NotFound();
+        var terminal = await _terminalManager.FindAsync(terminalId, HttpContext.RequestAborted);
+        if (terminal == null) return NotFound();
         // send headers
         var response = HttpContext.Response;
         response.StatusCode = 200;
         response.Headers["Content-Disposition"] =
-            $"attachment; filename=\"terminal-{terminalId}-{terminalModel.TerminalModel.PrinterAddress}.log\"";
-        using var tcpProvider = terminalModel.GetTcpProvider();
+            $"attachment; filename=\"terminal-{terminalId}-{terminal.TerminalModel.PrinterAddress}.log\"";
+        using var tcpProvider = terminal.GetTcpProvider();
         await tcpProvider.GetLogAsync(response.Body, HttpContext.RequestAborted);
         return new EmptyResult();
     }
@@ -196,15 +196,15 @@ public class TerminalController : Controller
         }
 
         _logger.Log(LogLevel.Debug, "Starting External Session in terminal {}", terminalId);
-        var terminalModel = await _terminalManager.FindAsync(terminalId, HttpContext.RequestAborted);
-        if (terminalModel == null)
+        var terminal = await _terminalManager.FindAsync(terminalId, HttpContext.RequestAborted);
+        if (terminal == null)
             return BadRequest(new TerminalApiErrorDto
             {
                 Result = TerminalErrorResult.NoTerminal, Description = "Terminal not found (Terminal id=" + terminalId +
                                                                        ")"
             });
 
-        using var client = terminalModel.GetTcpProvider();
+        using var client = terminal.GetTcpProvider();
         var result = await client.ExternalLogin(externalLoginRequest, HttpContext.RequestAborted);
 
         if (result.Result != TerminalErrorResult.Success)
@@ -219,15 +219,15 @@ public class TerminalController : Controller
     {
         _logger.Log(LogLevel.Debug, "Finishing External Session in terminal {} with userId {}", terminalId,
             externalLogout.UserId);
-        var terminalModel = await _terminalManager.FindAsync(terminalId, HttpContext.RequestAborted);
-        if (terminalModel == null)
+        var terminal = await _terminalManager.FindAsync(terminalId, HttpContext.RequestAborted);
+        if (terminal == null)
             return BadRequest(new TerminalApiErrorDto
             {
                 Result = TerminalErrorResult.NoTerminal, Description = "Terminal not found (Terminal id=" + terminalId +
                                                                        ")"
             });
 
-        using var client = terminalModel.GetTcpProvider();
+        using var client = terminal.GetTcpProvider();
         var result = await client.ExternalLogout(externalLogout, HttpContext.RequestAborted);
 
         if (result.Result != TerminalErrorResult.Success)
@@ -249,15 +249,15 @@ public class TerminalController : Controller
         var terminal = await _terminalManager.FindAsync(terminalId, HttpContext.RequestAborted);
         if (terminal == null) return NotFound();
 
-        using var scon = new TcpConnection(terminal, 60000, HttpContext.RequestAborted);
-        await scon.Connect();
-        var responseBytes = await scon.SendMsg(new Msg
+        using var tcpConnection = new TcpConnection(terminal, 60000, HttpContext.RequestAborted);
+        await tcpConnection.Connect();
+        var responseBytes = await tcpConnection.SendMsg(new Msg
         {
             Data = new { type, userId, limit, offset, status, startDate = startDate?.Replace(' ', 'T') },
             HasResponse = true,
             OpCode = OpCode.GetJobs
         });
-        var response = scon.DecryptResponse(responseBytes);
+        var response = tcpConnection.DecryptResponse(responseBytes);
         return Content(response.Data["value"].ToString(), "application/json");
     }
 }

@@ -6,6 +6,7 @@ using Core.Common;
 using Core.Database;
 using Core.Database.Model;
 using Core.Network.Model;
+using Core.WebSocket;
 using Flurl.Http;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Logging;
@@ -148,7 +149,7 @@ namespace Core.Core
         private async Task<bool> UpdateServerPortFromConfigurationAsync(CancellationToken token = default)
         {
             _logger.LogDebug("Updating server port");
-            var proxyPort = _servicesIniHandler.GetInt(ServicesIniFileHandler.ProxyPort, 8090);
+            var proxyPort = _servicesIniHandler.GetInt(ServicesIniFileHandler.ProxyPort, WebSocketClient.DefaultPort);
             return await UpdatePort(proxyPort, token);
         }
 

@@ -5,6 +5,7 @@ using System.Net.Sockets;
 using System.Threading;
 using System.Threading.Tasks;
 using Core.Config;
+using Core.Core;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.Options;
 
@@ -12,13 +13,13 @@ namespace Core.Service;
 
 public class ServiceRegistry
 {
-    private readonly global::Core.Core.PackageManager _packageManager;
+    private readonly PackageManager _packageManager;
     private readonly IServiceRegisterer _serviceRegisterer;
-    private readonly IOptions<global::Core.Core.TerminalConfig> _terminalConfig;
+    private readonly IOptions<TerminalConfig> _terminalConfig;
     private readonly IConfiguration _configuration;
 
-    public ServiceRegistry(global::Core.Core.PackageManager packageManager, IServiceRegisterer serviceRegisterer,
-        IOptions<global::Core.Core.TerminalConfig> terminalConfig, IConfiguration configuration)
+    public ServiceRegistry(PackageManager packageManager, IServiceRegisterer serviceRegisterer,
+        IOptions<TerminalConfig> terminalConfig, IConfiguration configuration)
     {
         _packageManager = packageManager;
         _serviceRegisterer = serviceRegisterer;
@@ -68,7 +69,7 @@ public class ServiceRegistry
     {
         if (_configuration.GetValue<bool>(OptionsProvider.DEBUG, false))
         {
-            var cfg = new global::Core.Core.AppSettingsConfig();
+            var cfg = new AppSettingsConfig();
             _configuration.Bind(cfg);
             var nicName = cfg.Service.NicName;
             var ipAddress = NetworkInterface.GetAllNetworkInterfaces()

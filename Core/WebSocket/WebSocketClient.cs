@@ -39,7 +39,7 @@ public class WebSocketClient : IWebSocketClient, IDisposable
     protected const string LicenseChange = "license.change";
     protected const string ThemeVisualsChanged = "terminal.themeVisualsChanged";
     
-    private Websocket.Client.WebsocketClient _client;
+    private WebsocketClient _client;
     private string _fennonoUrl;
 
     public WebSocketClient(FennoNoService globalService, ILogger<WebSocketClient> logger, IServiceScopeFactory scopeFactory, ServicesIniFileHandler servicesIniFileHandler, IConfiguration configuration)
@@ -62,7 +62,7 @@ public class WebSocketClient : IWebSocketClient, IDisposable
             return;
         }
 
-        _fennonoUrl = await getServerUrlAsync(token);
+        _fennonoUrl = await GetServerUrlAsync(token);
         
         if (_fennonoUrl == null)
         {
@@ -83,7 +83,7 @@ public class WebSocketClient : IWebSocketClient, IDisposable
         {
             var url = GetWebSocketUri();
             
-            _client = new Websocket.Client.WebsocketClient(
+            _client = new WebsocketClient(
                 url,
                 () =>
                 {
@@ -372,13 +372,13 @@ public class WebSocketClient : IWebSocketClient, IDisposable
                 return uri;
             }
             
-            _logger.LogDebug("Couldn't get web socket Uri from {}. The default Uri will be used.", "services.ini");
+            _logger.LogDebug("Couldn't get web socket Uri from {}. The default Uri will be used.", ServicesIniFileHandler.FileName);
             
             return GetDefaultWebSocketUri();
         }
         catch (Exception e)
         {
-            _logger.LogError(e, "Error when getting web socket Uri from {}; the default Uri will be used", "services.ini");
+            _logger.LogError(e, "Error when getting web socket Uri from {}; the default Uri will be used", ServicesIniFileHandler.FileName);
             
             return GetDefaultWebSocketUri();
         }
@@ -389,7 +389,7 @@ public class WebSocketClient : IWebSocketClient, IDisposable
         return new UriBuilder(new Uri(_fennonoUrl))
         {
             Scheme = "ws",
-            Port = _servicesIniFileHandler.GetInt("proxy.port", DefaultPort),
+            Port = _servicesIniFileHandler.GetInt(ServicesIniFileHandler.ProxyPort, DefaultPort),
             Path = "platform/messages"
         }.Uri;
     }
@@ -397,10 +397,10 @@ public class WebSocketClient : IWebSocketClient, IDisposable
     private Uri GetWebSocketUriFromFile()
     {
         _servicesIniFileHandler.LoadFile();
-        var scheme = _servicesIniFileHandler["platform.messages.scheme"];
-        var hostname = _servicesIniFileHandler["platform.messages.hostname"];
-        var port = _servicesIniFileHandler["platform.messages.port"];
-        var url = _servicesIniFileHandler["platform.messages.url"];
+        var scheme = _servicesIniFileHandler[ServicesIniFileHandler.MessagesScheme];
+        var hostname = _servicesIniFileHandler[ServicesIniFileHandler.MessagesHostname];
+        var port = _servicesIniFileHandler[ServicesIniFileHandler.MessagesPort];
+        var url = _servicesIniFileHandler[ServicesIniFileHandler.MessagesUrl];
 
         if (AnyEmptyValue(scheme, hostname, port, url, out var emptyValue))
         {
@@ -417,7 +417,7 @@ public class WebSocketClient : IWebSocketClient, IDisposable
         }.Uri;
     }
     
-    private async Task<string> getServerUrlAsync(CancellationToken token = default)
+    private async Task<string> GetServerUrlAsync(CancellationToken token = default)
     {
         return await Fire.Wait<string>(ScopeFactory, async (PackageManager packageManager) =>
         {

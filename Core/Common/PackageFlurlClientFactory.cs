@@ -49,7 +49,7 @@ namespace Core.Common
                 var request = MaskRequestPrivateFields(call.Request.RequestUri?.LocalPath, call.RequestBody);
                 _logger.LogDebug($"Request - Method: {call.Request.Method}, RequestUri: {call.Request.RequestUri}, Data: {request}");
                 foreach (var requestHeader in call.Request.Headers)
-                    _logger.LogDebug((string) ("H: " + requestHeader.Key + " - " + (string.Equals(requestHeader.Key, "Authorization", StringComparison.OrdinalIgnoreCase) ? Mask : string.Join(",", requestHeader.Value))));
+                    _logger.LogDebug("H: " + requestHeader.Key + " - " + (string.Equals(requestHeader.Key, "Authorization", StringComparison.OrdinalIgnoreCase) ? Mask : string.Join(",", requestHeader.Value)));
             };
             flurlClient.Settings.AfterCall = async call =>
             {

@@ -230,7 +230,7 @@ public abstract class TerminalManager : ITerminalManager
     {
         var terminals = await GetAllAsync(ct);
 
-        var terminal = terminals
+        return terminals
             .FirstOrDefault(terminal =>
             {
                 if (terminal.TerminalModel.PrinterAddress == terminalAddress)
@@ -247,8 +247,6 @@ public abstract class TerminalManager : ITerminalManager
                     return false;
                 }
             });
-
-        return terminal;
     }
 
     public async Task<List<Terminal>> GetAllAsync(CancellationToken ct)

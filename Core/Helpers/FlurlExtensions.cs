@@ -37,8 +37,7 @@ public static class FlurlExtensions
     public static async Task<Image<Rgba32>> GetRgba32ImageAsync(this IFlurlRequest req, CancellationToken ct)
     {
         await using var qrStream = await req.GetStreamAsync(ct);
-        var qrImage = await Image.LoadAsync<Rgba32>(qrStream);
-        return qrImage;
+        return await Image.LoadAsync<Rgba32>(qrStream);
     }
 
     public static Task<Image<Rgba32>> GetRgba32ImageAsync(this Url url)

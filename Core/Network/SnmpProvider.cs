@@ -42,7 +42,6 @@ public class SnmpProvider
             {
                 foreach (var vb in response.Pdu.VbList)
                 {
-                    var _ = SnmpConstants.GetTypeName(vb.Type);
                     if (int.TryParse(vb.Value.ToString(), out var value))
                         ret.Add(vb.Oid.ToString(), value);
                 }

@@ -62,7 +62,7 @@ namespace Core.Network
 
         private async Task<string> GetSessionId()
         {
-            var data = EncryptionHelper.ExtractObjectFromEncryptedJsonData<string>(
+            return EncryptionHelper.ExtractObjectFromEncryptedJsonData<string>(
                 await this.SendMsg(new Msg
                 {
                     OpCode = OpCode.SetSessionId,
@@ -71,7 +71,6 @@ namespace Core.Network
                 "value",
                 _terminalDataProvider.PacketKey
             );
-            return data;
         }
 
         public async Task<TOut> GetData<TOut>(OpCode opCode)
@@ -121,8 +120,7 @@ namespace Core.Network
                 msg.Data,
                 _terminalDataProvider.PacketKey
             );
-            var response = await this.SendBytes(bytes, msg.HasResponse);
-            return response;
+            return await this.SendBytes(bytes, msg.HasResponse);
         }
 
         private static string GetStringData(object data)
@@ -230,9 +228,8 @@ namespace Core.Network
                                 {
                                     throw new TcpLinkException("Could not read log block");
                                 }
-                                var count = read;
-                                await msInnerDec.WriteAsync(buff, offset, count, _ct);
-                                offset += count;
+                                await msInnerDec.WriteAsync(buff, offset, read, _ct);
+                                offset += read;
                             }
 
                             // uncompress data; first 4 bytes contains unpacked lent
@@ -256,10 +253,10 @@ namespace Core.Network
             return len;
         }
 
-        private bool ContainsAt(IReadOnlyList<byte> heystack, int pos, IReadOnlyCollection<byte> needle)
+        private bool ContainsAt(IReadOnlyList<byte> haystack, int pos, IReadOnlyCollection<byte> needle)
         {
-            return needle.Count <= heystack.Count &&
-                   !needle.Where((t, i) => heystack[pos + i] != t).Any();
+            return needle.Count <= haystack.Count &&
+                   !needle.Where((t, i) => haystack[pos + i] != t).Any();
         }
         
         public void Close()

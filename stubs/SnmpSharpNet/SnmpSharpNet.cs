@@ -42,20 +42,6 @@ namespace SnmpSharpNet
         public const byte Counter64 = 0x46;
         public const byte GetRequest = 0xA0;
         public const byte GetResponse = 0xA2;
-
-        public static string GetTypeName(byte type) => type switch
-        {
-            Integer => "Integer32",
-            OctetStringType => "OctetString",
-            Null => "Null",
-            ObjectId => "ObjectId",
-            IpAddress => "IPAddress",
-            Counter32 => "Counter32",
-            Gauge32 => "Gauge32",
-            TimeTicks => "TimeTicks",
-            Counter64 => "Counter64",
-            _ => "Unknown"
-        };
     }
 
     public class OctetString

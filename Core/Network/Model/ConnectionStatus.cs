@@ -39,6 +39,6 @@ public sealed class ConnectionStatus : ICloneable
 
     public override int GetHashCode()
     {
-        return HashCode.Combine((int)Hello, (int)Heartbeat);
+        return HashCode.Combine(Hello, Heartbeat);
     }
 }

@@ -1,3 +1,4 @@
+using Core.Common;
 using Core.Controllers.DTOs;
 using Core.Helpers;
 using Microsoft.AspNetCore.Mvc;
@@ -27,7 +28,7 @@ namespace Core.Controllers.Device
 
         public LogController()
         {
-            _logger = LogManager.GetLogger("Core.DBServerLog");
+            _logger = LogManager.GetLogger(LoggerManager.DBServerLog);
         }
 
         [HttpPost("{terminalId}/message")]
@@ -37,7 +38,7 @@ namespace Core.Controllers.Device
             {
                 try
                 {
-                    var logEvent = new LogEventInfo(_logLevelMapping[message.Level], "Core.DBServerLog", message.Message)
+                    var logEvent = new LogEventInfo(_logLevelMapping[message.Level], LoggerManager.DBServerLog, message.Message)
                     {
                         Properties =
                         {
